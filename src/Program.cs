@@ -29,7 +29,7 @@ namespace ConsoleApp1
             dico_declinaison = new Dictionary<string, int>();
 
             ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
-            _chemin = @"C:\generateur-talnevex.fr\ConsoleApp1\";
+            _chemin = Environment.GetEnvironmentVariable("GENERATEUR_CHEMIN") ?? @"C:\generateur-talnevex.fr\ConsoleApp1\";
 
 
             Console.WriteLine("Version 2020-10-21");
