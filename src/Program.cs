@@ -15,6 +15,8 @@ namespace ConsoleApp1
     class Program
     {
         private static string _chemin = "";
+        private static string _serveur_sftp = "";
+        private static int _port_sftp = 22;
         private static string _description_tram = "";
         private static string _gtin_tram = "";
         private static string _boutique = "";
@@ -30,6 +32,8 @@ namespace ConsoleApp1
 
             ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
             _chemin = Environment.GetEnvironmentVariable("GENERATEUR_CHEMIN") ?? @"C:\generateur-talnevex.fr\ConsoleApp1\";
+            _serveur_sftp = Environment.GetEnvironmentVariable("GENERATEUR_SFTP_SERVEUR") ?? "ftp.cluster020.hosting.ovh.net";
+            _port_sftp = int.Parse(Environment.GetEnvironmentVariable("GENERATEUR_SFTP_PORT") ?? "22");
 
 
             Console.WriteLine("Version 2020-10-21");
@@ -556,9 +560,9 @@ namespace ConsoleApp1
 
             Console.WriteLine("");
             Console.WriteLine("=> Envois flux FTP");
-            // Each file is uploaded over its own SSH connection on port 22. The remote name is the
+            // Each file is uploaded over its own SSH connection. The remote name is the
             // local file name alone, so it lands in the account's default directory.
-            using (SftpClient client = new SftpClient("ftp.cluster020.hosting.ovh.net", 22, "SFTP_USER", "SFTP_PASSWORD"))
+            using (SftpClient client = new SftpClient(_serveur_sftp, _port_sftp, "SFTP_USER", "SFTP_PASSWORD"))
             {
                 string fichier = "";
 
@@ -588,7 +592,7 @@ namespace ConsoleApp1
                 client.Disconnect();
             }
 
-            using (SftpClient client = new SftpClient("ftp.cluster020.hosting.ovh.net", 22, "SFTP_USER", "SFTP_PASSWORD"))
+            using (SftpClient client = new SftpClient(_serveur_sftp, _port_sftp, "SFTP_USER", "SFTP_PASSWORD"))
             {
                 string fichier = "";
 
@@ -616,7 +620,7 @@ namespace ConsoleApp1
                 client.Disconnect();
             }
 
-            using (SftpClient client = new SftpClient("ftp.cluster020.hosting.ovh.net", 22, "SFTP_USER", "SFTP_PASSWORD"))
+            using (SftpClient client = new SftpClient(_serveur_sftp, _port_sftp, "SFTP_USER", "SFTP_PASSWORD"))
             {
                 string fichier = "";
 
@@ -646,7 +650,7 @@ namespace ConsoleApp1
             }
 
 
-            using (SftpClient client = new SftpClient("ftp.cluster020.hosting.ovh.net", 22, "SFTP_USER", "SFTP_PASSWORD"))
+            using (SftpClient client = new SftpClient(_serveur_sftp, _port_sftp, "SFTP_USER", "SFTP_PASSWORD"))
             {
                 string fichier = "";
 
