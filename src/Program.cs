@@ -224,7 +224,7 @@ namespace ConsoleApp1
                                 _description_tram = "";
                                 _gtin_tram = "";
 
-                                recuperation_valeur_flux(feuilleSource.Cells["J" + ligneSource.ToString()].Value.ToString().Trim());
+                                recuperation_valeur_flux(skuProduit);
 
                                 Console.WriteLine(ligneSource.ToString() + " -- ###" + feuilleSource.Cells["H" + ligneSource.ToString()].Value.ToString().Trim() + "###");
                                 
@@ -465,14 +465,13 @@ namespace ConsoleApp1
                                 feuilleGoogle.Cells["I" + ligneEcriture.ToString()].Value = feuilleSource.Cells["I" + ligneSource.ToString()].Value.ToString().Trim();
                                 feuilleFb.Cells["M" + ligneEcriture.ToString()].Value = feuilleSource.Cells["I" + ligneSource.ToString()].Value.ToString().Trim();
                                 
-                                // The spreadsheets take the GTIN from the lookup sheet, while the
-                                // CSV writes the export's column J value in the EAN column. The
-                                // two can differ.
+                                // The spreadsheets and the CSV's EAN column take the GTIN from the
+                                // lookup sheet.
                                 if (_gtin_tram != "")
                                 {
                                     string gtinMaj = _gtin_tram.Trim();
                                     feuilleEcriture.Cells["J" + ligneEcriture.ToString()].Value = gtinMaj;
-                                    fichierEcritureLigne = fichierEcritureLigne + ";" + feuilleSource.Cells["J" + ligneSource.ToString()].Value.ToString().Trim().Replace(";", ",").Replace("\n", " ").Replace("\r", " ");
+                                    fichierEcritureLigne = fichierEcritureLigne + ";" + gtinMaj.Replace(";", ",").Replace("\n", " ").Replace("\r", " ");
                                     feuilleGoogle.Cells["J" + ligneEcriture.ToString()].Value = gtinMaj;
                                     feuilleFb.Cells["L" + ligneEcriture.ToString()].Value = gtinMaj;
                                 }
@@ -744,10 +743,9 @@ namespace ConsoleApp1
                 {
                     if (sku == "14-691-Navy-5-4182") Console.WriteLine("###" + netoyer_reference(feuilleSource.Cells["A" + ligneSource.ToString()].Value.ToString().Trim()) + "### == ###" + sku + "###");
 
-                    // The lookup cell is only trimmed, not cleaned with netoyer_reference, while
-                    // sku already is. Column A of the lookup sheet must already be in the cleaned
-                    // form to match.
-                    if (feuilleSource.Cells["A" + ligneSource.ToString()].Value.ToString().Trim() == sku)
+                    // The lookup cell is cleaned with netoyer_reference like sku, so column A of the
+                    // lookup sheet matches whether it holds the SKU as exported or already cleaned.
+                    if (netoyer_reference(feuilleSource.Cells["A" + ligneSource.ToString()].Value.ToString().Trim()) == sku)
                     {
                         // A blank description cell keeps _description_tram empty, so the export's
                         // own description is used. Column C must be filled on a matched row,
