@@ -1,5 +1,3 @@
-using System;
-using ConsoleApp1;
 using Xunit;
 
 namespace ConsoleApp1.Tests
