@@ -236,13 +236,13 @@ namespace ConsoleApp1
                                 if (reference_produit != feuilleSource.Cells["A" + ligneSource.ToString()].Value.ToString().Trim())
                                 {
                                     reference_produit = feuilleSource.Cells["A" + ligneSource.ToString()].Value.ToString().Trim();
-                                    imageProduit = feuilleSource.Cells["E" + ligneSource.ToString()].Value.ToString().Trim();
+                                    imageProduit = feuilleSource.Cells["E" + ligneSource.ToString()].Value?.ToString().Trim() ?? "";
 
                                     // A description from the lookup sheet is used as is. Only the
                                     // export's own HTML description goes through
                                     // traitement_description, with the title in column B as
                                     // fallback.
-                                    descriptionProduit = _description_tram == "" ? traitement_description(feuilleSource.Cells["C" + ligneSource.ToString()].Value.ToString().Trim(), feuilleSource.Cells["B" + ligneSource.ToString()].Value.ToString().Trim()) : _description_tram;
+                                    descriptionProduit = _description_tram == "" ? traitement_description(feuilleSource.Cells["C" + ligneSource.ToString()].Value?.ToString().Trim() ?? "", feuilleSource.Cells["B" + ligneSource.ToString()].Value.ToString().Trim()) : _description_tram;
 
                                     
                                 }
@@ -345,11 +345,11 @@ namespace ConsoleApp1
                                 fichierEcritureLigne = fichierEcritureLigne + ";" + descriptionProduit.Replace(";", ",").Replace("\r\n", " ").Replace("\n\r", " ").Replace("\n", " ").Replace("\r", " ");
                                 
                                 titreMinus = descriptionProduit.Replace(";", ",").Replace("\r\n", " ").Replace("\n\r", " ").Replace("\n", " ").Replace("\r", " ");
-                                // The Facebook and Google descriptions are limited to 4999
-                                // characters: the first character plus the next 4998. A
-                                // 6000-character text comes out at 4999. The spreadsheet and the
-                                // CSV keep the full text.
-                                if (descriptionProduit.Length < 4999)
+                                // The Facebook and Google descriptions, once line breaks are
+                                // replaced, are limited to 4999 characters: the first character
+                                // plus the next 4998. A 6000-character text comes out at 4999. The
+                                // spreadsheet and the CSV keep the full text.
+                                if (titreMinus.Length < 4999)
                                 {
                                     feuilleGoogle.Cells["C" + ligneEcriture.ToString()].Value = titreMinus[0].ToString().ToUpper() + titreMinus.Substring(1).ToLower();
                                     feuilleFb.Cells["C" + ligneEcriture.ToString()].Value = titreMinus[0].ToString().ToUpper() + titreMinus.Substring(1).ToLower();
@@ -691,12 +691,12 @@ namespace ConsoleApp1
         public static string traitement_description(string chaine, string alternative)
         {
             string chaine_traitee = chaine;
-            // Each pass removes the text from the first "<" to the first ">". For example,
-            // "<p>Sac</p>" becomes "Sac". The loop ends once either character is missing.
-            while (chaine_traitee.IndexOf("<") != -1 && chaine_traitee.IndexOf(">") != -1)
+            // Each pass removes the text from the first "<" to the first ">" after it. For
+            // example, "<p>Sac</p>" becomes "Sac". The loop ends once no ">" follows the first "<".
+            while (chaine_traitee.IndexOf("<") != -1 && chaine_traitee.IndexOf(">", chaine_traitee.IndexOf("<")) != -1)
             {
                 int indexDebut = chaine_traitee.IndexOf("<");
-                int indexFin = chaine_traitee.IndexOf(">");
+                int indexFin = chaine_traitee.IndexOf(">", indexDebut);
                 chaine_traitee = chaine_traitee.Substring(0, indexDebut) + chaine_traitee.Substring(indexFin + 1);
             }
             chaine_traitee = chaine_traitee.Replace("&gt;", "");

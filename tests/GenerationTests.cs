@@ -39,12 +39,15 @@ namespace ConsoleApp1.Tests
                 new object[] { "SAC12", "SAC CUIR Noir", "<p>Sac en cuir</p>", "https://boutique.test/sac", "https://boutique.test/sac.jpg", 5, "59,90", "49,90", "Brabevik", "SAC 12/3.4", 1001, "Sacs", "Couleur", "Noir" },
                 new object[] { "SAC12", "SAC CUIR Camel", "<p>Sac en cuir</p>", "https://boutique.test/sac", null, 0, "59,90", "49,90", "Brabevik", "SAC/CAMEL", 1002, "Sacs", "Couleur", "Camel" },
                 new object[] { "PORT3", "Portefeuille", "<p>Portefeuille en cuir</p>", "https://boutique.test/portefeuille", "https://boutique.test/portefeuille.jpg", 4, "35", null, "Brabevik", "PORT3", null, "Maroquinerie" },
+                new object[] { "CEIN7", "Ceinture", null, "https://boutique.test/ceinture", null, 2, "25", "20", "Brabevik", "CEIN7", null, "Maroquinerie" },
+                new object[] { "BOUC9", "Boucle", "<p>Boucle</p>", "https://boutique.test/boucle", "https://boutique.test/boucle.jpg", 1, "10", "8", "Brabevik", "BOUC9", null, "Maroquinerie" },
             });
             ecrire_feuille(dossier + "TRAM/flux-tram.xlsx", "flux", new[]
             {
                 new object[] { "SKU", "Description", "GTIN" },
                 new object[] { "SAC-12-3-4", "Description de la table TRAM", "3760000000017" },
                 new object[] { "SAC/CAMEL", null, "3760000000024" },
+                new object[] { "BOUC9", new string('a', 2495) + "\r\n\r\n\r\n\r\n\r\n" + new string('a', 2495), "3760000000031" },
             });
 
             var ecoute = new TcpListener(IPAddress.Loopback, 0);
@@ -83,13 +86,15 @@ namespace ConsoleApp1.Tests
                 var feuilleGoogle = google.Workbook.Worksheets["Feuil1"].Cells;
 
                 Assert.Equal(new object[] { "SAC12", "SAC121", "SAC12", "SAC121", "SAC12" }, new[] { feuilleGoogle["A2"].Value, feuilleGoogle["A3"].Value, feuilleFb["A2"].Value, feuilleFb["A3"].Value, feuille["A3"].Value });
-                Assert.Equal(3, csv.Length);
+                Assert.Equal(5, csv.Length);
                 Assert.Equal("SAC-12-3-4", feuille["K2"].Value);
                 Assert.Equal(new object[] { "3760000000017", "3760000000017", "3760000000017", "3760000000017", "3760000000024", "Description de la table TRAM" },
                     new[] { feuille["J2"].Value, feuilleGoogle["J2"].Value, feuilleFb["L2"].Value, csv[1][9], csv[2][9], feuille["C2"].Value });
                 Assert.Equal("49.90", feuilleGoogle["H2"].Value);
                 Assert.Equal("Sac cuir noir", feuilleGoogle["B2"].Value);
                 Assert.Equal("out of stock", feuilleGoogle["F3"].Value);
+                Assert.Equal(new[] { "Ceinture", "" }, new[] { csv[3][2], csv[3][4] });
+                Assert.Equal(4995, feuilleGoogle["C5"].Text.Length);
             }
             Directory.Delete(dossier, true);
         }

@@ -8,6 +8,7 @@ namespace ConsoleApp1.Tests
         public void traitement_description_retire_balises_et_symboles()
         {
             Assert.Equal("Sac  cuir", Program.traitement_description("<p>Sac &gt; <b>cuir</b> ✅ ➔</p>", "Titre"));
+            Assert.Equal("Taille > 90 cuir", Program.traitement_description("Taille > 90 <b>cuir</b>", "Titre"));
         }
 
         [Fact]
