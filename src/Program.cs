@@ -111,9 +111,6 @@ namespace ConsoleApp1
             StreamWriter sw = null;
             FileInfo ecritureFb = null;
             FileInfo ecritureGoogle = null;
-            // Each CSV line is encoded to UTF-8 and decoded back with this same encoding, which
-            // gives back the same text. The StreamWriter itself writes UTF-8.
-            Encoding iso = Encoding.UTF8;
 
             switch (_boutique)
             {
@@ -320,12 +317,11 @@ namespace ConsoleApp1
                                     dico_declinaison[referenceFluxTmp] = dico_declinaison[referenceFluxTmp] + 1;
                                 }
 
-                                feuilleFb.Cells["A" + ligneEcriture.ToString()].Value = referenceFlux.ToString().Trim();
-                                feuilleGoogle.Cells["A" + ligneEcriture.ToString()].Value = referenceFlux.ToString().Trim();
+                                feuilleFb.Cells["A" + ligneEcriture.ToString()].Value = referenceFlux.Trim();
+                                feuilleGoogle.Cells["A" + ligneEcriture.ToString()].Value = referenceFlux.Trim();
 
 
-                                string titreMinus;
-                                titreMinus = "";
+                                string titreMinus = "";
 
                                 feuilleEcriture.Cells["B" + ligneEcriture.ToString()].Value = feuilleSource.Cells["B" + ligneSource.ToString()].Value.ToString().Trim();
                                 fichierEcritureLigne = fichierEcritureLigne + ";" + feuilleSource.Cells["B" + ligneSource.ToString()].Value.ToString().Trim().Replace(";", ",").Replace("\n", " ").Replace("\r", " ");
@@ -530,9 +526,9 @@ namespace ConsoleApp1
                                 ligneEcriture++;
 
                                 // One line is written per kept source row. The header is already
-                                // on the first line.
-                                byte[] data = Encoding.UTF8.GetBytes(fichierEcritureLigne);
-                                sw.WriteLine(iso.GetString(data));
+                                // on the first line. The round trip through UTF-8 turns a character
+                                // it cannot encode, such as a lone surrogate, into U+FFFD.
+                                sw.WriteLine(Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(fichierEcritureLigne)));
                             }
                         }
                        
@@ -718,7 +714,7 @@ namespace ConsoleApp1
         /// </summary>
         public static string netoyer_reference(string sku)
         {
-            sku = sku.ToString().Trim().Replace("#", "-").Replace(".", "-").Replace(":", "-").Replace(";", "-").Replace("/", "-").Replace("~", "-").Replace(" ", "-");
+            sku = sku.Trim().Replace("#", "-").Replace(".", "-").Replace(":", "-").Replace(";", "-").Replace("/", "-").Replace("~", "-").Replace(" ", "-");
             return sku;
         }
 
