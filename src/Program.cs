@@ -142,22 +142,22 @@ namespace ConsoleApp1
 
             // The CSV has 15 semicolon-separated columns. Every data line below must append
             // exactly one field per header, in this order, or the columns shift.
-            string ficriture = "ID";
-            ficriture += ";nom usuel du produit";
-            ficriture += ";descriptif";
-            ficriture += ";URL page produit";
-            ficriture += ";URL image produit";
-            ficriture += ";stock";
-            ficriture += ";prix barré TTC du produit";
-            ficriture += ";prix actuel TTC du produit";
-            ficriture += ";marque";
-            ficriture += ";EAN";
-            ficriture += ";reference interne";
-            ficriture += ";reference fabriquant";
-            ficriture += ";indicateur de nouveaute";
-            ficriture += ";Couleur";
-            ficriture += ";categorie du produit";
-            sw.WriteLine(ficriture);
+            string fichierEcritureEntete = "ID";
+            fichierEcritureEntete += ";nom usuel du produit";
+            fichierEcritureEntete += ";descriptif";
+            fichierEcritureEntete += ";URL page produit";
+            fichierEcritureEntete += ";URL image produit";
+            fichierEcritureEntete += ";stock";
+            fichierEcritureEntete += ";prix barré TTC du produit";
+            fichierEcritureEntete += ";prix actuel TTC du produit";
+            fichierEcritureEntete += ";marque";
+            fichierEcritureEntete += ";EAN";
+            fichierEcritureEntete += ";reference interne";
+            fichierEcritureEntete += ";reference fabriquant";
+            fichierEcritureEntete += ";indicateur de nouveaute";
+            fichierEcritureEntete += ";Couleur";
+            fichierEcritureEntete += ";categorie du produit";
+            sw.WriteLine(fichierEcritureEntete);
 
             // These two packages are not in a using block. They are only written when Save is
             // called after the main loop.
